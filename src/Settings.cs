@@ -6,7 +6,10 @@ namespace Schedules
 
         public const string StopsDataUrl = "http://data.pid.cz/stops/json/stops.json";
 
-        public const string RestApiUrl = "https://timetable-server.example/api/";
+        /// <summary>
+        /// The environment variable SCHEDULES_API_URL (from the AndroidEnvironment file) points the app at another server.
+        /// </summary>
+        public static string RestApiUrl => System.Environment.GetEnvironmentVariable("SCHEDULES_API_URL") ?? "https://timetable-server.example/api/";
 
         /// <summary>
         /// Tolerance for city transport stops, kept smaller than the one used for other stops.

@@ -54,8 +54,8 @@ namespace Schedules.Activities
             CreateNotificationChannel();
 
             // A launch that names a fragment skips onboarding; only an ordinary start with an
-            // Unknown onboarding result opens it on top.
-            if (!Intent.HasExtra("fragment") && OfflineDataService.GetOnboardingResult(this) == OnboardingResult.Unknown)
+            // NotLaunched onboarding result opens it on top.
+            if (!Intent.HasExtra("fragment") && OfflineDataService.GetOnboardingResult(this) == OfflineDataService.OnboardingResult.NotLaunched)
                 StartActivity(new Intent(this, typeof(OnboardingActivity)));
 
 

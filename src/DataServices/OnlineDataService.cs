@@ -48,7 +48,7 @@ namespace Schedules.DataServices
                 // base address, so paths must not start with a slash.
                 var client = new HttpClient
                 {
-                    BaseAddress = new Uri("https://schedules.example/api/"),
+                    BaseAddress = new Uri(Settings.RestApiUrl),
                     Timeout = TimeSpan.FromSeconds(30)
                 };
 
@@ -319,7 +319,7 @@ namespace Schedules.DataServices
             {
                 var client = new HttpClient
                 {
-                    BaseAddress = new Uri("https://schedules.example/api/"),
+                    BaseAddress = new Uri(Settings.RestApiUrl),
                     Timeout = TimeSpan.FromSeconds(30)
                 };
 
@@ -373,7 +373,7 @@ namespace Schedules.DataServices
             {
                 var client = new HttpClient
                 {
-                    BaseAddress = new Uri("https://schedules.example/api/"),
+                    BaseAddress = new Uri(Settings.RestApiUrl),
                     Timeout = TimeSpan.FromSeconds(30)
                 };
 

@@ -27,7 +27,7 @@ namespace Schedules.ForegroundServices
         public const int intent = 2689;
         public const string channel = "delayService";
 
-        private PendingIntent OpenIntent => PendingIntent.GetActivity(this, intent, new Intent(this, typeof(MainActivity)).PutExtra("fragment", Resource.Id.navBus).PutExtra("resume", true), PendingIntentFlags.CancelCurrent);
+        private PendingIntent OpenIntent => PendingIntent.GetActivity(this, intent, new Intent(this, typeof(MainActivity)).PutExtra("fragment", Resource.Id.it_departures).PutExtra("resume", true), PendingIntentFlags.CancelCurrent);
         private PendingIntent OpenActivityIntent => PendingIntent.GetActivity(this, intent, new Intent(this, typeof(Activities.BusActivity)).PutExtra("trip", CurrentTrip), PendingIntentFlags.CancelCurrent);
         /// <summary>
         /// From Android O on, a service that may be started while the app is in the background must
@@ -40,7 +40,7 @@ namespace Schedules.ForegroundServices
         /// Request code intent + 2 is distinct so that CancelCurrent on the other intents does not
         /// replace this one.
         /// </summary>
-        private PendingIntent ChangeExitIntent => PendingIntent.GetActivity(this, requestCode: intent + 2, new Intent(this, typeof(MainActivity)).PutExtra("fragment", Resource.Id.navBus).PutExtra("resume", true).PutExtra("changeexit", true), PendingIntentFlags.CancelCurrent);
+        private PendingIntent ChangeExitIntent => PendingIntent.GetActivity(this, requestCode: intent + 2, new Intent(this, typeof(MainActivity)).PutExtra("fragment", Resource.Id.it_departures).PutExtra("resume", true).PutExtra("changeexit", true), PendingIntentFlags.CancelCurrent);
 
         public DateTrip CurrentTrip    { get; private set; }
         public Models.StopDateTime CurrentExit { get; private set; }

@@ -71,7 +71,7 @@ namespace Schedules.Helpers
         /// <summary>
         /// Density 160 dpi is the baseline. At 480 dpi, 10 dp becomes 30 px.
         /// </summary>
-        public static int DpToPx(float dp) => (int)(dp * ((int)Resources.System.DisplayMetrics.DensityDpi / 160f));
+        public static int DpToPx(this float dp) => (int)(dp * ((int)Resources.System.DisplayMetrics.DensityDpi / 160f));
 
         /// <summary>
         /// Detaching and attaching the fragment rebuilds its view. CommitAllowingStateLoss lets
