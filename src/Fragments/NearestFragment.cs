@@ -74,7 +74,7 @@ namespace Schedules.Fragments
 				(s as SwipeRefreshLayout).Refreshing = false;
 			};
 
-			busesAdapter = new RecentNearestBusesAdapter(null) { IsNearest = true };
+			busesAdapter = new RecentNearestBusesAdapter((IncompleteTripWithStop[])null) { IsNearest = true };
 			busesAdapter.ItemClick += async (s, e) =>
 			{
 				try
