@@ -177,7 +177,7 @@ namespace Schedules.Models
                 ShapeId = ShapeId,
                 Shapes = Shapes,
                 _isCityTransport = _isCityTransport,
-                _stopTimes = _stopTimes,
+                _stopTimes = StopTimes,
             };
             // Replaces the copied stop times with dated ones bound to the new trip.
             trip.StopTimes = StopTimes.ToStopDateTimes(serviceDay, trip).ToList();
