@@ -131,7 +131,7 @@ namespace Schedules.Fragments
 
         /// <summary>
         /// This overload writes storage through the given context, so it still works when Activity
-        /// is already null. Note that the toast still calls GetString on this fragment.
+        /// is already null. The toast text comes from that context too.
         /// </summary>
         public void RemoveTrip(Context context, string customUImessage = null)
         {
@@ -142,7 +142,7 @@ namespace Schedules.Fragments
                 OfflineDataService.SetCurrentTrip(context, null);
                 OfflineDataService.SetCurrentTripExit(context, null);
             }
-            Toast.MakeText(context, customUImessage ?? GetString(Resource.String.no_suitable_trip_found), ToastLength.Long).Show();
+            Toast.MakeText(context, customUImessage ?? context.GetString(Resource.String.no_suitable_trip_found), ToastLength.Long).Show();
             this.Reload();
         }
 
