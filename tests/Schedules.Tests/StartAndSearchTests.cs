@@ -1,0 +1,228 @@
+using System;
+using System.Linq;
+using Xunit;
+
+namespace Schedules.Tests
+{
+    /// <summary>
+    /// Jobs 1-8, 15 and 16 on the stand-in phone, from MainActivity as the device starts it,
+    /// against the server stand-in and its feed (lines leave Smíchovské nádraží at :00 (129),
+    /// :10 (317) and :25 (321) every hour).
+    /// </summary>
+    [Collection("server")]
+    public class StartAndSearchTests
+    {
+        readonly ServerFixture server;
+
+        public StartAndSearchTests(ServerFixture server) => this.server = server;
+
+        /// <summary>Types into a stop or line field and chooses the suggestion with that name.</summary>
+        static string Choose(AppSession app, string field, string typed, string name)
+        {
+            app.Run($"type {field} {typed}");
+            var lines = app.WaitFor("suggestions " + field + ":").Split('\n');
+            var suggestions = lines.SkipWhile(l => l != "suggestions " + field + ":").Skip(1).TakeWhile(l => l.StartsWith("  ")).ToList();
+            return app.Run($"choose {field} {suggestions.FindIndex(l => l.EndsWith(". " + name)) + 1}");
+        }
+
+        /// <summary>Sets the search's date and time in their pickers.</summary>
+        static void SetTime(AppSession app, DateTime time)
+        {
+            app.Run("tap date");
+            app.Run($"date {time:yyyy-MM-dd}");
+            app.Run("tap time");
+            app.Run($"time {time:H:mm}");
+        }
+
+        /// <summary>The search tab with the departures of Smíchovské nádraží from a moment 50 minutes ago: the first row's trip is going now.</summary>
+        static string OpenDeparturesOfTripsGoingNow(AppSession app)
+        {
+            app.Run("nav it_search");
+            Choose(app, "from", "smich", "Smíchovské nádraží");
+            SetTime(app, DateTime.Now.AddMinutes(-50));
+            app.Run("tap timetable");
+            return app.WaitFor("activity: StopActivity");
+        }
+
+        [Fact]
+        public void FirstLaunchOpensTheOnboardingOverTheDeparturesTab()
+        {
+            using var app = new AppSession(skipOnboarding: false);
+            Assert.Contains("activity: OnboardingActivity", app.WaitFor("pager: page 1 of 3"));
+            var main = app.Run("back");
+            Assert.Contains("activity: MainActivity", main);
+            Assert.Contains("*it_departures", main);
+            Assert.Contains("refresh_layout", main);
+            Assert.False(string.IsNullOrEmpty(Activities.MainActivity.InstanceID));
+        }
+
+        [Fact]
+        public void OnboardingFinishedOrSkippedIsNotShownAgain()
+        {
+            using var finished = new AppSession(skipOnboarding: false);
+            finished.WaitFor("pager: page 1 of 3");
+            Assert.Contains("pager: page 2 of 3", finished.Run("tap next"));
+            Assert.Contains("title: Disruptions", finished.Run("tap next"));
+            Assert.Contains("activity: MainActivity", finished.Run("tap next"));
+            finished.Stop();
+            Assert.DoesNotContain("OnboardingActivity", finished.Start());
+
+            using var skipped = new AppSession();
+            skipped.Stop();
+            Assert.DoesNotContain("OnboardingActivity", skipped.Start());
+        }
+
+        [Fact]
+        public void BottomNavigationOpensEachTab()
+        {
+            using var app = new AppSession();
+            Assert.Contains("fab", app.Run("nav it_disruptions"));
+            Assert.Contains("buses: Nearest trips", app.Run("nav it_nearest"));
+            Assert.Contains("empty: Nothing here yet", app.Run("nav it_recent"));
+            Assert.Contains("timetable: Timetable", app.Run("nav it_search"));
+            var departures = app.Run("nav it_departures");
+            Assert.Contains("*it_departures", departures);
+            Assert.Contains("refresh_layout", departures);
+        }
+
+        [Fact]
+        public void DeparturesOfAChosenStopAtAChosenTime()
+        {
+            using var app = new AppSession();
+            app.Run("nav it_search");
+            Assert.DoesNotContain("suggestions from:", app.Run("type from s"));
+            app.Run("type from smichov");
+            Assert.DoesNotContain("activity: StopActivity", app.Run("tap timetable"));
+
+            Assert.Contains("from: Smíchovské nádraží", Choose(app, "from", "smich", "Smíchovské nádraží"));
+            SetTime(app, DateTime.Today.AddHours(10));
+            app.Run("tap timetable");
+            var stop = app.WaitFor("activity: StopActivity");
+            Assert.Contains("title: Praha,Smíchovské nádraží", stop);
+            Assert.Contains("subtitle: Departures", stop);
+            Assert.Contains("  1. 10:00 | 129 | Velká Chuchle | Lihovar, Malá Chuchle", stop);
+            Assert.Contains("  2. 10:10 | 317 |", stop);
+            Assert.Contains("  3. 10:25 | 321 |", stop);
+            Assert.Contains("marker: Praha,Smíchovské nádraží", app.WaitFor("marker:"));
+
+            app.Run("back");
+            Environment.SetEnvironmentVariable("SCHEDULES_API_URL", "http://127.0.0.1:9/api/");
+            try
+            {
+                app.Run("tap timetable");
+                Assert.Contains("The timetable server cannot be reached", app.WaitFor("dialog:"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SCHEDULES_API_URL", server.ApiUrl);
+            }
+        }
+
+        [Fact]
+        public void ConnectionsBetweenTwoChosenStopsOrNone()
+        {
+            using var app = new AppSession();
+            app.Run("nav it_search");
+            Choose(app, "from", "zbras", "Zbraslavské náměstí");
+            app.Run("tap adddirection");
+            Choose(app, "direction", "jilov", "Jíloviště");
+            SetTime(app, DateTime.Today.AddHours(10));
+            app.Run("tap timetable");
+            var connections = app.WaitFor("activity: ConnectionsActivity");
+            Assert.Contains("  1. 317 | 2 stops to Mníšek p.Brdy,nám. | 10:26 | Zbraslavské náměstí | 10:37 | Jíloviště", connections);
+            Assert.Contains("  2. 321 | 2 stops to Jíloviště | 10:41 |", connections);
+
+            app.Run("back");
+            Choose(app, "from", "mala", "Malá Chuchle");
+            Choose(app, "direction", "cukr", "Jíloviště,Cukrák");
+            app.Run("tap timetable");
+            Assert.Contains("No direct connection from Malá Chuchle to Jíloviště,Cukrák", app.WaitFor("dialog:"));
+        }
+
+        [Fact]
+        public void TripByLineAndConnectionNumber()
+        {
+            using var app = new AppSession();
+            app.Run("nav it_search");
+            // The 317 leaving Smíchovské nádraží at h:10 is connection 2h+1 and is going now.
+            var start = DateTime.Today.AddHours(DateTime.Now.AddMinutes(-5).Hour).AddMinutes(10);
+            Choose(app, "line", "317", "317 Praha,Smíchovské nádraží - Příbram,Archiv");
+            app.Run($"type connection {start.Hour * 2 + 1}");
+            app.Run("tap route");
+            if (start > DateTime.Now.AddMinutes(5))
+            {
+                Assert.Contains("toast: No trip going now was found.", app.WaitFor("toast:"));
+                return;
+            }
+            var trip = app.WaitFor("dialog: Where do you get off?");
+            Assert.Contains("line: 317", trip);
+            Assert.Contains($"connection: Connection {start.Hour * 2 + 1}", trip);
+            Assert.Contains($"  1. {start:H:mm} | Praha,Smíchovské nádraží", trip);
+        }
+
+        [Fact]
+        public void DepartureRowOpensItsTripAndTheStopIsRecent()
+        {
+            using var app = new AppSession();
+            var stop = OpenDeparturesOfTripsGoingNow(app);
+            var firstRow = stop.Split('\n').First(l => l.StartsWith("  1. "));
+            var line = firstRow.Split(" | ")[1];
+            app.Run("row recycler 1");
+            var trip = app.WaitFor("dialog: Where do you get off?");
+            Assert.Contains("activity: MainActivity", trip);
+            Assert.Contains("line: " + line, trip);
+
+            app.Run("item 1");
+            var recent = app.Run("nav it_recent");
+            Assert.Contains("  1. Praha,Smíchovské nádraží", recent);
+            Assert.Contains("  1. " + line + " |", recent);
+        }
+
+        [Fact]
+        public void BusActivityHandsItsTripToTheDeparturesTabAndKeepsItRecent()
+        {
+            using var app = new AppSession();
+            app.Run("nav it_search");
+            Choose(app, "from", "smich", "Smíchovské nádraží");
+            app.Run("tap adddirection");
+            Choose(app, "direction", "zbras", "Zbraslavské náměstí");
+            SetTime(app, DateTime.Now.AddMinutes(-50));
+            app.Run("tap timetable");
+            var connections = app.WaitFor("activity: ConnectionsActivity");
+            var line = connections.Split('\n').First(l => l.StartsWith("  1. ")).Substring(5, 3);
+            app.Run("row recycler 1");
+            var trip = app.WaitFor("dialog: Where do you get off?");
+            Assert.Contains("line: " + line, trip);
+            app.Run("item 1");
+            Assert.Contains("  1. " + line + " |", app.Run("nav it_recent"));
+            // The connections and search screens were cleared: Back leaves the app.
+            Assert.Contains("home screen", app.Run("back"));
+        }
+
+        [Fact]
+        public void NearestStopsAndTripsFollowTheGpsFix()
+        {
+            using var app = new AppSession();
+            app.Run("nav it_nearest");
+            app.Run("gps 49.9745 14.3930");
+            var nearest = app.WaitFor("list recyclerView2:\n  1.");
+            Assert.Contains("  1. Praha,Zbraslavské náměstí | Direction Mníšek p.Brdy,nám., Jíloviště | 57 m", nearest);
+            Assert.Contains("  2. Jíloviště,Cukrák |", nearest);
+            app.Run("row recyclerView2 1");
+            Assert.Contains("title: Praha,Zbraslavské náměstí", app.WaitFor("activity: StopActivity"));
+        }
+
+        [Fact]
+        public void RecentStopsOpenAgain()
+        {
+            using var app = new AppSession();
+            Assert.Contains("empty: Nothing here yet", app.Run("nav it_recent"));
+            OpenDeparturesOfTripsGoingNow(app);
+            app.Run("back");
+            var recent = app.Run("nav it_recent");
+            Assert.DoesNotContain("empty:", recent);
+            app.Run("row recyclerView2 1");
+            Assert.Contains("title: Praha,Smíchovské nádraží", app.WaitFor("activity: StopActivity"));
+        }
+    }
+}
