@@ -48,8 +48,6 @@ namespace Schedules.Tests
             var stopTimes = new List<StopTime>();
             var trips = new Dictionary<string, Trip> { ["L317_7_1"] = Trip.Deserialize(TripRow, routes, calendars, shapes, stopTimes) };
             stopTimes.AddRange(StopTimeRows.Select(row => StopTime.Deserialize(row, trips, stops)));
-            // Loaded before ToDateTrip, which copies them (as the server stand-in does after loading).
-            _ = trips["L317_7_1"].StopTimes;
             return trips["L317_7_1"];
         }
 

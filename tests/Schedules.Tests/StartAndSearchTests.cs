@@ -1,4 +1,7 @@
+using Schedules.DataServices;
+using Schedules.Models;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Xunit;
 
@@ -173,9 +176,8 @@ namespace Schedules.Tests
             Assert.Contains("line: " + line, trip);
 
             app.Run("item 1");
-            var recent = app.Run("nav it_recent");
-            Assert.Contains("  1. Praha,Smíchovské nádraží", recent);
-            Assert.Contains("  1. " + line + " |", recent);
+            app.Run("nav it_recent");
+            app.Phone.WaitFor(s => s.Contains("  1. Praha,Smíchovské nádraží") && s.Contains("  1. " + line + " |"));
         }
 
         [Fact]
@@ -194,7 +196,8 @@ namespace Schedules.Tests
             var trip = app.WaitFor("dialog: Where do you get off?");
             Assert.Contains("line: " + line, trip);
             app.Run("item 1");
-            Assert.Contains("  1. " + line + " |", app.Run("nav it_recent"));
+            app.Run("nav it_recent");
+            app.WaitFor("  1. " + line + " |");
             // The connections and search screens were cleared: Back leaves the app.
             Assert.Contains("home screen", app.Run("back"));
         }
@@ -219,10 +222,31 @@ namespace Schedules.Tests
             Assert.Contains("empty: Nothing here yet", app.Run("nav it_recent"));
             OpenDeparturesOfTripsGoingNow(app);
             app.Run("back");
-            var recent = app.Run("nav it_recent");
-            Assert.DoesNotContain("empty:", recent);
+            app.Run("nav it_recent");
+            app.WaitFor("list recyclerView2:\n  1. Praha,Smíchovské nádraží");
             app.Run("row recyclerView2 1");
             Assert.Contains("title: Praha,Smíchovské nádraží", app.WaitFor("activity: StopActivity"));
+        }
+
+        [Fact]
+        public void HistoryKeepsTheFiveNewestOnceEachAndAnExitOnlyForItsTrip()
+        {
+            using var app = new AppSession();
+            app.Phone.Invoke(() =>
+            {
+                var context = app.Phone.TopActivity;
+                foreach (var cis in new[] { 1, 2, 3, 4, 5, 6, 2 })
+                    OfflineDataService.UpdateHistory(context, new StopGroup { CIS = cis, Name = "S", IdosName = "S", FullName = "S" });
+                Assert.Equal(new[] { 2, 6, 5, 4, 3 }, OfflineDataService.GetStopGroupsHistory(context).Select(g => g.CIS));
+
+                var trip = new DateTrip { Id = "L317_37_1", Caption = "Praha → Jíloviště", StopTimes = new List<StopDateTime>() };
+                OfflineDataService.SetCurrentTrip(context, trip);
+                OfflineDataService.SetCurrentTripExit(context, 4);
+                Assert.Equal(4, OfflineDataService.GetCurrentTripExit(context));
+                OfflineDataService.SetCurrentTrip(context, trip);
+                Assert.Null(OfflineDataService.GetCurrentTripExit(context));
+                Assert.Equal("L317_37_1", OfflineDataService.GetCurrentTrip(context).Id);
+            });
         }
     }
 }
