@@ -56,7 +56,7 @@ namespace Schedules.Adapters
 
         public StopTime this[int index]
         {
-            get { return items[index]; }
+            get { return items[GetIndexForAdapterPosition(index)]; }
         }
 
         public override RecyclerView.ViewHolder OnCreateViewHolder(ViewGroup parent, int viewType)
@@ -173,8 +173,8 @@ namespace Schedules.Adapters
                 stop = itemView.FindViewById<TextView>(Resource.Id.textStop);
                 time = itemView.FindViewById<TextView>(Resource.Id.textTime);
                 timeR = itemView.FindViewById<TextView>(Resource.Id.textTimeRight);
-                // AdapterPosition is read at click time, so it counts the delay row and may differ
-                // from the item index.
+                // AdapterPosition is read at click time, so it counts the delay row; the indexer
+                // maps it back to the item (the delay row gives the stop before it).
                 itemView.Click += (sender, e) => clickListener(new ClickEventArgs { View = itemView, Position = AdapterPosition });
 
             }
