@@ -446,35 +446,17 @@ namespace Android.Support.V7.App
         }
     }
 
-    public class AlertDialog : Android.App.Dialog
+    /// <summary>The Support library's alert dialog: the platform one.</summary>
+    public class AlertDialog : Android.App.AlertDialog
     {
         internal AlertDialog(Context context) : base(context)
         {
         }
 
-        public class Builder : Java.Lang.Object
+        public new class Builder : Android.App.AlertDialog.Builder
         {
-            private readonly AlertParams p;
-
-            public Builder(Context context) => p = new AlertParams(context);
-
-            public Builder SetTitle(int titleId) => SetTitle(p.Text(titleId));
-            public Builder SetTitle(string title) { p.Title = title; return this; }
-            public Builder SetMessage(int messageId) => SetMessage(p.Text(messageId));
-            public Builder SetMessage(string message) { p.Message = message; return this; }
-            public Builder SetItems(string[] items, EventHandler<DialogClickEventArgs> handler) { p.Items = items; p.ItemsHandler = handler; return this; }
-            public Builder SetPositiveButton(int textId, EventHandler<DialogClickEventArgs> handler) => SetPositiveButton(p.Text(textId), handler);
-            public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler) { p.Buttons[AlertParams.Positive] = (text, handler); return this; }
-            public Builder SetNegativeButton(int textId, EventHandler<DialogClickEventArgs> handler) => SetNegativeButton(p.Text(textId), handler);
-            public Builder SetNegativeButton(string text, EventHandler<DialogClickEventArgs> handler) { p.Buttons[AlertParams.Negative] = (text, handler); return this; }
-            public Builder SetNeutralButton(int textId, EventHandler<DialogClickEventArgs> handler) => SetNeutralButton(p.Text(textId), handler);
-            public Builder SetNeutralButton(string text, EventHandler<DialogClickEventArgs> handler) { p.Buttons[AlertParams.Neutral] = (text, handler); return this; }
-            public Builder SetCancelable(bool cancelable) { p.Cancelable = cancelable; return this; }
-            public AlertDialog Show()
+            public Builder(Context context) : base(context)
             {
-                var dialog = p.Apply(new AlertDialog(p.Context));
-                dialog.Show();
-                return dialog;
             }
         }
     }
