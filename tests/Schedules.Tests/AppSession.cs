@@ -1,6 +1,7 @@
 using Android.Emulator;
 using System;
 using System.IO;
+using System.Linq;
 
 namespace Schedules.Tests
 {
@@ -34,6 +35,10 @@ namespace Schedules.Tests
 
         /// <summary>Ends the phone, as when it is turned off; the data folder stays.</summary>
         public void Stop() => Phone.Dispose();
+
+        /// <summary>The indented lines under the first line of the screen that starts with the heading: a list's rows, a dialog's items.</summary>
+        public static string[] Lines(string screen, string heading)
+            => screen.Split('\n').SkipWhile(l => !l.StartsWith(heading)).Skip(1).TakeWhile(l => l.StartsWith("  ")).ToArray();
 
         public string Run(string command) => Phone.Run(command);
         public string WaitFor(string text) => Phone.WaitFor(text);

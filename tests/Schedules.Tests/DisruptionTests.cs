@@ -18,8 +18,7 @@ namespace Schedules.Tests
         /// <summary>The number of the first row of the list that contains the text.</summary>
         static int Row(string screen, string list, string text)
         {
-            var rows = screen.Split('\n').SkipWhile(l => l != $"list {list}:").Skip(1).TakeWhile(l => l.StartsWith("  "));
-            var row = rows.First(l => l.Contains(text));
+            var row = AppSession.Lines(screen, $"list {list}:").First(l => l.Contains(text));
             return int.Parse(row.Trim().Split('.')[0]);
         }
 
@@ -137,13 +136,8 @@ namespace Schedules.Tests
             // A trip of line 317 that is going now: the first one leaving Smíchov after an hour ago.
             var hourAgo = DateTime.Now.AddHours(-1);
             app.Run("nav it_search");
-            app.Run("type from Smíchovské");
-            app.WaitFor("suggestions from:");
-            app.Run("choose from 1");
-            app.Run("tap date");
-            app.Run("date " + hourAgo.ToString("yyyy-MM-dd"));
-            app.Run("tap time");
-            app.Run("time " + hourAgo.ToString("HH:mm"));
+            StartAndSearchTests.Choose(app, "from", "Smíchovské", "Smíchovské nádraží");
+            StartAndSearchTests.SetTime(app, hourAgo);
             app.Run("tap timetable");
             var screen = app.Phone.WaitFor(s => s.Contains("activity: StopActivity") && s.Contains(" | 317 | "));
             app.Run("row recycler " + Row(screen, "recycler", " | 317 | "));

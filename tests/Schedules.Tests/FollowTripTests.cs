@@ -21,11 +21,8 @@ namespace Schedules.Tests
     {
         public FollowTripTests(ServerFixture server) { }
 
-        static string[] Lines(string screen, string prefix)
-            => screen.Split('\n').SkipWhile(l => !l.StartsWith(prefix)).Skip(1).TakeWhile(l => l.StartsWith("  ")).ToArray();
-
         /// <summary>The rows' texts of a list on the screen.</summary>
-        static string[] Rows(string screen, string list) => Lines(screen, $"list {list}:").Select(l => l.Substring(l.IndexOf(". ") + 2)).ToArray();
+        static string[] Rows(string screen, string list) => AppSession.Lines(screen, $"list {list}:").Select(l => l.Substring(l.IndexOf(". ") + 2)).ToArray();
 
         static int Number(string[] lines, string text) => Array.FindIndex(lines, l => l.Contains(text)) + 1;
 
@@ -40,13 +37,8 @@ namespace Schedules.Tests
         static string Departures(AppSession app, DateTime time, string firstRow)
         {
             app.Run("nav it_search");
-            app.Run("type from smich");
-            app.WaitFor("suggestions from:");
-            app.Run("choose from 1");
-            app.Run("tap date");
-            app.Run($"date {time:yyyy-MM-dd}");
-            app.Run("tap time");
-            app.Run($"time {time:H:mm}");
+            StartAndSearchTests.Choose(app, "from", "smich", "Smíchovské nádraží");
+            StartAndSearchTests.SetTime(app, time);
             app.Run("tap timetable");
             return app.Phone.WaitFor(s => s.Contains("activity: StopActivity") && s.Contains("  1. " + firstRow), 30000);
         }
@@ -69,9 +61,9 @@ namespace Schedules.Tests
         {
             var item = exit.Stop.HeadsignAltIdosName + " (" + exit.ArrivalTime.ToString24() + ")";
             var screen = app.WaitFor("dialog: Where do you get off?");
-            if (Number(Lines(screen, "dialog:"), item) == 0)
+            if (Number(AppSession.Lines(screen, "dialog:"), item) == 0)
                 screen = app.Run("button neutral");
-            return app.Run("item " + Number(Lines(screen, "dialog:"), item));
+            return app.Run("item " + Number(AppSession.Lines(screen, "dialog:"), item));
         }
 
         static string Row(StopDateTime st, string right = "") => $"{st.DepartureTime.ToString24()} | {st.Stop.HeadsignAltIdosName}" + (right == "" ? "" : " | " + right);
@@ -200,7 +192,7 @@ namespace Schedules.Tests
                 Assert.Contains("  marker: Road works — " + description, map);
                 Assert.Contains("  marker: Accident — Průjezd směr Praha uzavřen", map);
                 var disruptions = (await DownloadDisruptionsForTripAsync(trip)).Count + 1;
-                Assert.Equal(trip.StopTimes.Count + 1 + disruptions, Lines(map, "map ").Count(l => l.StartsWith("  marker:")));
+                Assert.Equal(trip.StopTimes.Count + 1 + disruptions, AppSession.Lines(map, "map ").Count(l => l.StartsWith("  marker:")));
                 Assert.Contains("activity: MainActivity", app.Run("up"));
             }
             finally

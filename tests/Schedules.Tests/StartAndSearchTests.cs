@@ -20,16 +20,15 @@ namespace Schedules.Tests
         public StartAndSearchTests(ServerFixture server) => this.server = server;
 
         /// <summary>Types into a stop or line field and chooses the suggestion with that name.</summary>
-        static string Choose(AppSession app, string field, string typed, string name)
+        internal static string Choose(AppSession app, string field, string typed, string name)
         {
             app.Run($"type {field} {typed}");
-            var lines = app.WaitFor("suggestions " + field + ":").Split('\n');
-            var suggestions = lines.SkipWhile(l => l != "suggestions " + field + ":").Skip(1).TakeWhile(l => l.StartsWith("  ")).ToList();
-            return app.Run($"choose {field} {suggestions.FindIndex(l => l.EndsWith(". " + name)) + 1}");
+            var suggestions = AppSession.Lines(app.WaitFor("suggestions " + field + ":"), "suggestions " + field + ":");
+            return app.Run($"choose {field} {Array.FindIndex(suggestions, l => l.EndsWith(". " + name)) + 1}");
         }
 
         /// <summary>Sets the search's date and time in their pickers.</summary>
-        static void SetTime(AppSession app, DateTime time)
+        internal static void SetTime(AppSession app, DateTime time)
         {
             app.Run("tap date");
             app.Run($"date {time:yyyy-MM-dd}");
