@@ -26,8 +26,8 @@ namespace Schedules.Adapters
 
         public DateTrip[] Items
         {
-            // When the plain trip array is empty, it is filled once from the stop-paired array and
-            // kept, so it is not refreshed if ItemsWithStop changes later.
+            // When the plain trip array is empty, it is filled from the stop-paired array and kept
+            // until ItemsWithStop is set again, which empties it.
             get => _items.Length > 0 ? _items : _items = _itemsWithStop?.Select(t => t.IncompleteTrip)?.ToArray();
                 
             set
@@ -44,6 +44,7 @@ namespace Schedules.Adapters
             set
             {
                 _itemsWithStop = value;
+                _items = new DateTrip[0];
                 NotifyDataSetChanged();
             }
         }

@@ -2,6 +2,7 @@ using Schedules.DataServices;
 using Schedules.Models;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -212,6 +213,27 @@ namespace Schedules.Tests
             Assert.Contains("  2. Jíloviště,Cukrák |", nearest);
             app.Run("row recyclerView2 1");
             Assert.Contains("title: Praha,Zbraslavské náměstí", app.WaitFor("activity: StopActivity"));
+            app.Run("back");
+
+            // A second fix at a stop where another trip going now comes first: its trips rows show
+            // lines that serve their stops, and a row opens the trip it shows. There is no such stop
+            // when every place gets the same trips in the same order, as when fewer than two go.
+            var feed = new TimetableServer.Feed(Path.Combine(AppContext.BaseDirectory, "data"));
+            var first = feed.NearestTrips(49.9745, 14.3930, 5, DateTime.Now).FirstOrDefault()?.IncompleteTrip.Id;
+            var other = feed.Groups.SelectMany(g => g.Stops).FirstOrDefault(s => feed.NearestTrips(s.Lat, s.Lon, 5, DateTime.Now).FirstOrDefault()?.IncompleteTrip.Id != first);
+            if (other != null)
+            {
+                var before = AppSession.Lines(app.WaitFor("list recyclerView1:\n  1."), "list recyclerView1:")[0];
+                app.Run($"gps {other.Lat} {other.Lon}");
+                var rows = AppSession.Lines(app.Phone.WaitFor(s => AppSession.Lines(s, "list recyclerView1:").FirstOrDefault() is string row && row != before), "list recyclerView1:")
+                    .Select(r => r.Substring(5).Split(" | ")).ToArray();
+                foreach (var row in rows)
+                    Assert.Contains(feed.Trips.Values, t => t.Route.ShortName == row[0] && t.StopTimes.Any(st => row[2].StartsWith(st.Stop.AltIdosName + " (")));
+                app.Run("row recyclerView1 1");
+                var trip = app.WaitFor("dialog: Where do you get off?");
+                Assert.Contains("line: " + rows[0][0], trip);
+                Assert.Contains(AppSession.Lines(trip, "dialog: Where do you get off?"), l => l.EndsWith(rows[0][2]));
+            }
         }
 
         [Fact]
