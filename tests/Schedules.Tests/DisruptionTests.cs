@@ -50,7 +50,8 @@ namespace Schedules.Tests
             app.WaitFor("title: Report a disruption");
             app.Run("back");
 
-            app.WaitFor(description);
+            // OnResume reloads the list; the old one shows until the reload ends.
+            app.Phone.WaitFor(s => s.Contains(description) && !s.Split('\n').Contains("progress"));
             Assert.Contains("popup: disruption_edit (Delete)", app.Run("longrow disruptions 1"));
             app.Run("popup disruption_edit");
             app.Phone.WaitFor(s => s.Contains("list disruptions: (empty)"));

@@ -50,7 +50,7 @@ namespace Schedules.Tests
             var start = now.Date.AddHours(now.Hour).AddMinutes(minute);
             if (start > now)
                 start = start.AddHours(-1);
-            Departures(app, start.AddMinutes(-1), $"{start:HH:mm} | {line} |");
+            Departures(app, start.AddMinutes(-1), $"{start:H:mm} | {line} |");
             app.Run("row recycler 1");
             app.WaitFor("dialog: Where do you get off?");
             return (await DownloadTripAsync($"L{line}_{2 * start.Hour + 1}_0")).ToDateTrip(start.Date);
@@ -77,7 +77,7 @@ namespace Schedules.Tests
 
             // A trip that leaves in three hours is not going now.
             var later = DateTime.Today.AddHours(DateTime.Now.Hour + 3);
-            Departures(app, later, $"{later:HH:mm} | 129 |");
+            Departures(app, later, $"{later:H:mm} | 129 |");
             app.Run("row recycler 1");
             Assert.Contains("refresh_layout", app.WaitFor("toast: No trip going now was found."));
 
