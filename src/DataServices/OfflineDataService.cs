@@ -29,7 +29,9 @@ namespace Schedules.DataServices
             if (obj == null) return;
             var prefs = context.GetSharedPreferences(preferencesName, FileCreationMode.Private);
             var editor = prefs.Edit();
-            var keys = prefs.GetStringSet("keys", new List<string>());
+            // A copy: the set that the preferences return is their own, and one changed in place
+            // would be seen as no change and never written.
+            var keys = new List<string>(prefs.GetStringSet("keys", new List<string>()));
 
             string key = keySelector(obj);
             // A repeated item only has its timestamp refreshed, so the list holds no duplicates.

@@ -70,7 +70,7 @@ namespace Schedules.DataServices
             => GetRequestAsync<List<Models.StopGroup>>("schedules/stops");
 
         public static Task<List<Models.StopGroup>> DownloadStopSearchResultsAsync(string query)
-            => GetRequestAsync<List<Models.StopGroup>>("schedules/stops/" + query);
+            => GetRequestAsync<List<Models.StopGroup>>("schedules/stops/" + Uri.EscapeDataString(query));
 
         public static Task<List<Models.StopGroup>> DownloadNearestStopGroupsAsync(Location location, int count)
             => GetRequestAsync<List<Models.StopGroup>>($"schedules/stops/nearest/{location.Latitude.ToString(CultureInfo.InvariantCulture)}/{location.Longitude.ToString(CultureInfo.InvariantCulture)}/{count}");
@@ -79,7 +79,7 @@ namespace Schedules.DataServices
             => GetRequestAsync<List<Models.Route>>("schedules/lines");
 
         public static Task<List<Models.Route>> DownloadLineSearchResultsAsync(string query)
-            => GetRequestAsync<List<Models.Route>>("schedules/lines/" + query);
+            => GetRequestAsync<List<Models.Route>>("schedules/lines/" + Uri.EscapeDataString(query));
 
         /// <summary>
         /// The time is put into the path using TimeSpan's default format, for example 08:30:00. The
@@ -96,10 +96,10 @@ namespace Schedules.DataServices
 
         public static async Task<List<TripWithStop>> DownloadDeparturesAsync(Models.StopGroup stop, TimeSpan time, DateTime date, int count)
         {
-            // If the download fails, this passes null to DeserializeObject, which throws.
-            // GetRequestAsync<T> avoids that by returning null instead.
+            // A failed download becomes the JSON literal "null", which gives null, as
+            // GetRequestAsync<T> does.
             return JsonConvert.DeserializeObject<List<TripWithStop>>
-                (await DownloadDeparturesJsonAsync(stop, time, date, count));
+                (await DownloadDeparturesJsonAsync(stop, time, date, count) ?? "null");
         }
 
         public static Task<Models.Trip> DownloadTripAsync(string id)
@@ -115,14 +115,13 @@ namespace Schedules.DataServices
             => GetRequestAsync<List<IncompleteTripWithStop>>($"schedules/trips/nearest/{location.Latitude.ToString(CultureInfo.InvariantCulture)}/{location.Longitude.ToString(CultureInfo.InvariantCulture)}/{count}");
 
         /// <summary>
-        /// The download gives null on failure. With simulation on, a failed download throws at the
-        /// Add call.
+        /// The download gives null on failure, with simulation on or off.
         /// </summary>
         public static async Task<List<Models.TransportDistruption>> DownloadAllDisruptionsAsync(bool simulationEnabled = false)
         {
             var disruptions = await GetRequestAsync<List<Models.TransportDistruption>>("disruptions");
 
-            if (simulationEnabled)
+            if (simulationEnabled && disruptions != null)
             {
                 // The sample disruption is a new instance on each read of the property. Every call
                 // therefore appends a separate copy, with times taken from the current day.
@@ -141,7 +140,7 @@ namespace Schedules.DataServices
 
             // The sample is added only to trips on its own routes. This relies on Route.Equals
             // matching the routes built in SimulatedDisruption.
-            if (simulationEnabled && SimulatedDisruption.AffectedRoutes.Any(r => r.Equals(trip.Route)))
+            if (simulationEnabled && disruptions != null && SimulatedDisruption.AffectedRoutes.Any(r => r.Equals(trip.Route)))
             {
                 disruptions.Add(SimulatedDisruption);
                 disruptions.Sort((e, f) => e.LikesBalance.CompareTo(f.LikesBalance));
@@ -391,8 +390,11 @@ namespace Schedules.DataServices
             return null;
         }
 
-        public static Task<bool> DeleteDisruptionAsync(Models.TransportDistruption e)
-            => DeleteRequestAsync<bool>($"disruptions/{e.Id}");
+        /// <summary>
+        /// A failed request gives false.
+        /// </summary>
+        public static async Task<bool> DeleteDisruptionAsync(Models.TransportDistruption e)
+            => await DeleteRequestAsync<bool?>($"disruptions/{e.Id}") ?? false;
         public static Task<Models.TransportDistruption> DeleteCommentAsync(Models.TransportDistruption e,
             Comment c) => DeleteRequestAsync<Models.TransportDistruption>($"disruptions/{e.Id}/comments/{c.Id}");
     }

@@ -78,8 +78,9 @@ namespace Schedules.ForegroundServices
             }
             // Requests a GPS fix every 15 s, with no minimum distance.
             locationManager.RequestLocationUpdates(LocationManager.GpsProvider, 15000, 0, this);
-            // Sticky asks the system to restart the service after it is killed.
-            return StartCommandResult.Sticky;
+            // Asks the system to restart the service after it is killed with this intent again, so
+            // the restarted service has its trip and exit (a sticky restart would give no intent).
+            return StartCommandResult.RedeliverIntent;
         }
 
         public override IBinder OnBind(Intent intent) => null;

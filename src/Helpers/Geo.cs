@@ -57,10 +57,12 @@ namespace Schedules.Helpers
 
         public static bool IsOnLineSegment(Vector2 segmentStart, Vector2 segmentEnd, Vector2 point)
         {
-            // Divides component-wise. The point is collinear when both ratios are equal, e.g.
-            // (2,4)/(1,2) gives (2,2).
-            Vector2 test = ((segmentEnd - segmentStart) / (point - segmentStart));
-            return test.X == test.Y;
+            // The point is on the segment when the segment's nearest point to it lies within the
+            // rounding of float coordinates (about a metre): the ends and segments along a meridian
+            // or a parallel count, collinear points beyond the ends do not.
+            Vector2 segment = segmentEnd - segmentStart;
+            float along = segment == Vector2.Zero ? 0 : Math.Clamp(Vector2.Dot(point - segmentStart, segment) / segment.LengthSquared(), 0, 1);
+            return Vector2.Distance(point, segmentStart + segment * along) <= 1e-5f;
         }
         public static bool IsOnLineSegment(Shape segmentStart, Shape segmentEnd, Vector2 point) => segmentStart == null || segmentEnd == null ? false : IsOnLineSegment(segmentStart.ToVector(), segmentEnd.ToVector(), point);
         #endregion

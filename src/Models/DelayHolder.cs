@@ -70,9 +70,10 @@ namespace Schedules.Models
                             distToPrev = Math.Abs(closest.Distance - prevStop.ShapeDistanceTraveled);
 
                         // The reading is kept only if it lies no nearer to the previous or next
-                        // stop, so one position is not counted for two stops.
+                        // stop, so one position is not counted for two stops. A reading just past
+                        // the terminus is timed as at the terminus.
                         if (Math.Min(distToNext, distToPrev) >= closestDist)
-                            rawDelays[tripId][stop.StopSequence] = closest.Time - Trip.EstimateScheduledTransit(closest.Distance);
+                            rawDelays[tripId][stop.StopSequence] = closest.Time - Trip.EstimateScheduledTransit(Math.Min(closest.Distance, Trip.Terminus.ShapeDistanceTraveled));
                     }
                     else if (!(before.Time == default && before.Distance == 0) && !(after.Time == default && after.Distance == 0))
                     {

@@ -206,7 +206,8 @@ namespace Android.App
     public enum StartCommandResult
     {
         Sticky = 1,
-        NotSticky = 2
+        NotSticky = 2,
+        RedeliverIntent = 3
     }
 
     [Flags]

@@ -150,7 +150,7 @@ namespace Android.Content
 
     /// <summary>
     /// A preferences file in the device's data folder (shared_prefs/NAME.xml, in Android's own
-    /// format), read once and written on every Apply or Commit.
+    /// format), read once and written on every Apply or Commit that changes a value.
     /// </summary>
     internal sealed class SharedPreferences : ISharedPreferences
     {
@@ -195,11 +195,8 @@ namespace Android.Content
         public long GetLong(string key, long defValue) => Get(key, defValue);
         public bool GetBoolean(string key, bool defValue) => Get(key, defValue);
 
-        public ICollection<string> GetStringSet(string key, ICollection<string> defValues)
-        {
-            var set = Get<HashSet<string>>(key, null);
-            return set == null ? defValues : new HashSet<string>(set);
-        }
+        /// <summary>As Android: the set held, which the caller must not change.</summary>
+        public ICollection<string> GetStringSet(string key, ICollection<string> defValues) => Get<HashSet<string>>(key, null) ?? defValues;
 
         public ISharedPreferencesEditor Edit() => new Editor(this);
 
@@ -207,13 +204,21 @@ namespace Android.Content
         {
             lock (map)
             {
+                bool changed = false;
                 foreach (var change in changes)
                 {
+                    // As Android: a value equal to the one held (a set of the same strings) is no change.
+                    map.TryGetValue(change.Key, out var old);
+                    if (Equals(old, change.Value) || old is HashSet<string> set && change.Value is HashSet<string> values && set.SetEquals(values))
+                        continue;
+                    changed = true;
                     if (change.Value == null)
                         map.Remove(change.Key);
                     else
                         map[change.Key] = change.Value;
                 }
+                if (!changed)
+                    return;
                 var root = new XElement("map", map.OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => p.Value switch
                 {
                     string s => new XElement("string", new XAttribute("name", p.Key), s),

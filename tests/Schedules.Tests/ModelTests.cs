@@ -109,6 +109,11 @@ namespace Schedules.Tests
             Assert.Equal(Point(3), onRoute);
             Assert.Equal(trip.StopTimes[1].ShapeDistanceTraveled, trip.GetTraveledDistance(onRoute), 5);
             Assert.Throws<ArgumentOutOfRangeException>(() => trip.GetTraveledDistance(Point(3).X, 14.5f));
+
+            // 50 m east of the middle of the second stretch, which runs along a meridian
+            Assert.Equal(0.3, trip.GetTraveledDistance(trip.EstimatePositionOnRoute(50.0027f, 14.4007f)), 3);
+            // In line with a stretch but past its end
+            Assert.False(Geo.IsOnLineSegment(new Vector2(50, 14.4f), new Vector2(50.001f, 14.401f), new Vector2(50.002f, 14.402f)));
         }
 
         [Fact]
@@ -154,6 +159,13 @@ namespace Schedules.Tests
             Assert.Equal((trip.Id, 3, (int?)3, "Jíloviště"), (info.TripId, info.LastStop, info.CurrentStop, info.CurrentLocation));
             Assert.Equal(3, info.CurrentDelay.TotalMinutes, 3);
             Assert.Equal(delays, info.StopDelays);
+
+            // A report just past the terminus is timed as at the terminus.
+            var past = new DelayHolder(trip);
+            past.DelayRecords[(1.25, "a")] = trip.Terminus.ArrivalTime.AddMinutes(1);
+            Assert.Equal(1, past.EstimateStopDelays()[3].TotalMinutes, 3);
+            var atEnd = new DelayInfo(past);
+            Assert.Equal((3, (int?)3, 1.0), (atEnd.LastStop, atEnd.CurrentStop, atEnd.CurrentDelay.TotalMinutes));
         }
 
         [Fact]

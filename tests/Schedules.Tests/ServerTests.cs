@@ -187,6 +187,8 @@ namespace Schedules.Tests
             {
                 Assert.Null(await DownloadAllStopGroupsAsync());
                 Assert.Null(await DownloadDeparturesJsonAsync(Group(Smichov), TenOhOne, Monday, 5));
+                Assert.Null(await DownloadDeparturesAsync(Group(Smichov), TenOhOne, Monday, 5));
+                Assert.False(await DeleteDisruptionAsync(new TransportDistruption()));
                 Assert.Null(await PostLikeAsync(new TransportDistruption(), "a"));
                 Assert.Null(await DownloadDelayForTrip(trip));
                 Assert.Null(await DownloadDelayForTrip(city, simulationEnabled: true));

@@ -259,6 +259,15 @@ namespace Schedules.Tests
                 foreach (var cis in new[] { 1, 2, 3, 4, 5, 6, 2 })
                     OfflineDataService.UpdateHistory(context, new StopGroup { CIS = cis, Name = "S", IdosName = "S", FullName = "S" });
                 Assert.Equal(new[] { 2, 6, 5, 4, 3 }, OfflineDataService.GetStopGroupsHistory(context).Select(g => g.CIS));
+            });
+
+            // A restart keeps the history as it was, the stop visited again first.
+            app.Stop();
+            app.Start();
+            app.Phone.Invoke(() =>
+            {
+                var context = app.Phone.TopActivity;
+                Assert.Equal(new[] { 2, 6, 5, 4, 3 }, OfflineDataService.GetStopGroupsHistory(context).Select(g => g.CIS));
 
                 var trip = new DateTrip { Id = "L317_37_1", Caption = "Praha → Jíloviště", StopTimes = new List<StopDateTime>() };
                 OfflineDataService.SetCurrentTrip(context, trip);

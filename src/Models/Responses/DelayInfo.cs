@@ -22,14 +22,15 @@ namespace Schedules.Models.Responses
 
         public DelayInfo() { }
         /// <summary>
-        /// Builds the summary from the newest record of the holder, keyed by traveled distance.
+        /// Builds the summary from the newest record of the holder, keyed by traveled distance. A
+        /// vehicle past the terminus is timed as at the terminus, here and from a single report.
         /// </summary>
         public DelayInfo(DelayHolder holder)
         {
             TripId = holder.Trip.Id;
             StopDelays = holder.EstimateStopDelays();
             LastUpdated = holder.LastUpdated;
-            CurrentExpectedTransit = holder.Trip.EstimateScheduledTransit(holder.DelayRecords.Last().Key.Item1);
+            CurrentExpectedTransit = holder.Trip.EstimateScheduledTransit(Math.Min(holder.DelayRecords.Last().Key.Item1, holder.Trip.Terminus.ShapeDistanceTraveled));
             CurrentDelay = holder.DelayRecords.Last().Value - CurrentExpectedTransit;
             CurrentLocation = holder.LastLocation;
             CurrentLatitude = holder.LastLatitude;
@@ -71,7 +72,7 @@ namespace Schedules.Models.Responses
             TripId = record.TripId;
             LastUpdated = DateTime.Now;
             DistanceTraveled = trip.GetTraveledDistance(trip.EstimatePositionOnRoute(record.Latitude, record.Longitude));
-            CurrentExpectedTransit = trip.EstimateScheduledTransit(DistanceTraveled);
+            CurrentExpectedTransit = trip.EstimateScheduledTransit(Math.Min(DistanceTraveled, trip.Terminus.ShapeDistanceTraveled));
             CurrentDelay = LastUpdated - CurrentExpectedTransit;
             CurrentLocation = record.CurrentLocation;
             CurrentLatitude = record.Latitude;
