@@ -149,9 +149,8 @@ namespace Schedules.Activities
         {
             base.OnNewIntent(intent);
 
-            // Reads the old Intent before it is replaced below, so the "resume" flag comes from
-            // the previous launch, not from this one.
-            if (Intent.TakeJavaExtra("resume", new Java.Lang.Boolean(false)).BooleanValue())
+            // The "resume" flag of this launch refreshes the fragment shown.
+            if (intent.TakeJavaExtra("resume", new Java.Lang.Boolean(false)).BooleanValue())
                 SupportFragmentManager.Fragments.Last().OnResume();
 
             Intent = intent;

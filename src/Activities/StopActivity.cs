@@ -91,7 +91,10 @@ namespace Schedules.Activities
 
                     StartActivity(new Intent(this, typeof(BusActivity)).PutExtra("trip", trip));
                 }
-                catch { }
+                catch
+                {
+                    new AlertDialog.Builder(this).SetMessage(Resource.String.error_loading_schedule).SetPositiveButton(Resource.String.ok, delegate { }).Show();
+                }
                 finally
                 {
                     progress.Visibility = ViewStates.Gone;

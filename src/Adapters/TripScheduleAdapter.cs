@@ -76,6 +76,9 @@ namespace Schedules.Adapters
             StopDateTime item = delayInfo ? null : items[GetIndexForAdapterPosition(position)];
 
             var vh = viewHolder as ViewHolder;
+            // Rows are recycled, so the bold type and the padding of an earlier row are reset first.
+            vh.stop.Typeface = vh.time.Typeface = vh.timeR.Typeface = Typeface.Default;
+            vh.ItemView.SetPadding(0, 0, 0, 0);
             if (delayInfo)
             {
                 vh.stop.Text = !string.IsNullOrWhiteSpace(delay.CurrentLocation) ? delay.CurrentLocation : vh.ItemView.Context.GetString(Resource.String.CurrentLocation);
@@ -146,10 +149,10 @@ namespace Schedules.Adapters
             {
                 if (delay != null)
                 {
-                    if (delay.CurrentStop == null)
+                    if (delay.CurrentStop == null && items.Length > 0)
                     {
                         // One more row than items, matching the delay row inserted in
-                        // OnBindViewHolder.
+                        // OnBindViewHolder; with no stops there is nothing to place it between.
                         return items.Length + 1;
                     }
                 }

@@ -57,9 +57,9 @@ namespace Schedules.Adapters
         public TripShortScheduleAdapter(DateTrip trip, int? exit, DelayInfo delay = null)
         {
             this.trip = trip;
-            // A null trip gives an empty array here, but the next line still dereferences trip.
+            // A null trip gives an empty schedule.
             items = trip?.StopTimes.ToArray() ?? new StopDateTime[0];
-            isCityTransport = trip.IsCityTransport;
+            isCityTransport = trip?.IsCityTransport ?? false;
 
             this.delay = delay;
             this.exit = exit;
@@ -70,6 +70,9 @@ namespace Schedules.Adapters
         /// <summary>Metoda připravuje pozice položek na základě dostupných dat.</summary>
         private void Initialization()
         {
+            // Without a trip there are no rows.
+            if (trip == null) { terminusPosition = -1; return; }
+
             // Pokud není uvedena informace o zpoždění, spočítat aktuální předpokládaný stav
             if (delay == null)
             {
@@ -186,9 +189,11 @@ namespace Schedules.Adapters
             var item = GetItem(position);
 
             var h = viewHolder as ViewHolder;
-            // Colour, gravity, width and background are reset because recycled holders may carry
-            // styling from an earlier row.
+            // Colour, gravity, width, background, typeface and padding are reset because recycled
+            // holders may carry styling from an earlier row.
             h.time.SetTextColor(Color.Black);
+            h.stop.Typeface = h.time.Typeface = h.timeR.Typeface = Typeface.Default;
+            h.ItemView.SetPadding(0, 0, 0, 0);
             h.timeR.Gravity = GravityFlags.Start;
             h.timeR.SetWidth(25f.DpToPx());
             h.ItemView.Background = null;

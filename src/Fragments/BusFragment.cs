@@ -15,6 +15,7 @@ using Schedules.Models.Responses;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Toolbar = Android.Support.V7.Widget.Toolbar;
 
@@ -30,6 +31,7 @@ namespace Schedules.Fragments
         int? _exitSequence;
         bool _isScheduleExpanded;
         bool _loadingDisruptions, _loadingDelay;
+        CancellationTokenSource polling;
         Toolbar toolbar;
         RecyclerView schedule, disruptions;
         TextView line, connection, destination, destination_subtext, mydestination, arrival, delay, disruptionsHeader;
@@ -210,13 +212,14 @@ namespace Schedules.Fragments
             // Exactly one of these branches runs. An explicit change request opens a dialog that
             // can be cancelled. An exit passed in the intent goes through the ExitSequence setter,
             // which starts the service. A stored exit restarts the service without being saved
-            // again. With no exit at all, the picker cannot be cancelled.
-            if (Activity.Intent.GetBooleanExtra("changeexit", false))
+            // again. With no exit at all, the picker cannot be cancelled. Without a trip (none, or
+            // one just refused) a change request or an exit has nothing to apply to.
+            if (CurrentTrip != null && Activity.Intent.GetBooleanExtra("changeexit", false))
             {
                 Activity.Intent.RemoveExtra("changeexit");
                 SelectMyDestinationDialog(true);
             }
-            else if (Activity.Intent.HasExtra("exit"))
+            else if (CurrentTrip != null && Activity.Intent.HasExtra("exit"))
             {
                 ExitSequence = Activity.Intent.GetIntExtra("exit");
                 Activity.Intent.RemoveExtra("exit");
@@ -458,8 +461,10 @@ namespace Schedules.Fragments
             }
             ReloadDelay();
             RefreshDisruptions();
-            // Polls the delay every 30 seconds until the fragment loses its Activity. Each call to
-            // OnResume starts another loop, and the loops run alongside each other until detach.
+            // Polls the delay every 30 seconds while the fragment is resumed: a new resume or
+            // OnPause ends the loop, and the next resume starts it again.
+            polling?.Cancel();
+            var token = (polling = new CancellationTokenSource()).Token;
             Task.Run(async () =>
             {
                 while (true)
@@ -467,7 +472,7 @@ namespace Schedules.Fragments
                     await Task.Delay(TimeSpan.FromSeconds(30));
                     try
                     {
-                        if (Activity == null)
+                        if (Activity == null || token.IsCancellationRequested)
                         {
                             break;
                         }
@@ -483,6 +488,12 @@ namespace Schedules.Fragments
                     }
                 }
             });
+        }
+
+        public override void OnPause()
+        {
+            base.OnPause();
+            polling?.Cancel();
         }
 
         public override void OnCreateOptionsMenu(IMenu menu, MenuInflater inflater)

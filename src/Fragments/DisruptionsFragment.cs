@@ -100,8 +100,9 @@ namespace Schedules.Fragments
 						{
 							if (a.Item.ItemId == Resource.Id.disruption_edit)
 							{
-								await OnlineDataService.DeleteDisruptionAsync(adapter[e.Position]);
-								adapter.RemoveItemAt(e.Position);
+								// Only a disruption that the server deleted leaves the list.
+								if (await OnlineDataService.DeleteDisruptionAsync(adapter[e.Position]))
+									adapter.RemoveItemAt(e.Position);
 								a.Handled = true;
 							}
 						};
@@ -122,7 +123,12 @@ namespace Schedules.Fragments
 					if (adapter.ItemCount == 0)
 						empty.Visibility = ViewStates.Visible;
 				});
-			});
+			}).ContinueWith(t => Activity?.RunOnUiThread(() =>
+			{
+				// A failed download (no list) ends the spinners and says the server cannot be reached.
+				progress_content.Visibility = progress.Visibility = ViewStates.Gone;
+				Toast.MakeText(Activity, Resource.String.api_is_down, ToastLength.Long).Show();
+			}), TaskContinuationOptions.OnlyOnFaulted);
 		}
 	}
 }

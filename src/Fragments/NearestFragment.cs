@@ -84,7 +84,10 @@ namespace Schedules.Fragments
 					trip = (await OnlineDataService.DownloadTripAsync(trip.Id)).ToDateTrip(trip.ServiceDay);
 					StartActivity(new Intent(Activity, typeof(BusActivity)).PutExtra("trip", trip));
 				}
-				catch { }
+				catch
+				{
+					new AlertDialog.Builder(Activity).SetMessage(Resource.String.error_loading_schedule).SetPositiveButton(Resource.String.ok, delegate { }).Show();
+				}
 				finally
 				{
 					progress.Visibility = ViewStates.Gone;
@@ -206,7 +209,8 @@ namespace Schedules.Fragments
 					locationChangedToken.Token.ThrowIfCancellationRequested();
 				}
 				catch (OperationCanceledException) { return; }
-				catch (Exception e) { e.ToString(); }
+				// A failed pass (no location yet, a failed download) lets the next location start one.
+				catch (Exception e) { downloading = false; e.ToString(); }
 			}
 			while (updateRequested);
 		}

@@ -17,19 +17,26 @@ namespace Schedules.Fragments
 	/// </summary>
 	public class OnboardingFragment : Android.Support.V4.App.Fragment
 	{
-		private readonly int title;
-		private readonly int message;
-		private readonly int image;
+		private int title => Arguments.GetInt(nameof(title));
+		private int message => Arguments.GetInt(nameof(message));
+		private int image => Arguments.GetInt(nameof(image));
 
 		/// <summary>
-		/// The ids are held only in fields, not in arguments, so a page recreated by the system
-		/// through a parameterless constructor would not have them.
+		/// The system recreates a page through this constructor and hands it its arguments again.
+		/// </summary>
+		public OnboardingFragment()
+		{
+		}
+
+		/// <summary>
+		/// The ids are kept in the arguments, so a page recreated by the system still has them.
 		/// </summary>
 		public OnboardingFragment(int title, int message, int image)
 		{
-			this.title = title;
-			this.message = message;
-			this.image = image;
+			Arguments = new Bundle();
+			Arguments.PutInt(nameof(title), title);
+			Arguments.PutInt(nameof(message), message);
+			Arguments.PutInt(nameof(image), image);
 		}
 
 		public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)

@@ -271,11 +271,11 @@ namespace Schedules.Fragments
                 return;
             }
 
+            // Taken before the task starts, so a later keystroke's new source cannot stand in for
+            // this request's.
+            var ts = suggestionsCancel;
             Task.Run(async () =>
             {
-                // Taken inside the task, so it reads whichever source is current when the task
-                // starts.
-                var ts = suggestionsCancel;
                 var results = await OnlineDataService.DownloadStopSearchResultsAsync(s.Text);
 
                 var b = new ArrayAdapter<string>(Activity, Resource.Layout.item_autocomplete, results.Select(sg => sg.Name).ToArray());
@@ -316,9 +316,9 @@ namespace Schedules.Fragments
                 return;
             }
 
+            var ts = suggestionsCancel;
             Task.Run(async () =>
             {
-                var ts = suggestionsCancel;
                 // Searches with the event's text, the same content as the field's text.
                 var results = await OnlineDataService.DownloadLineSearchResultsAsync(new string(e.Text.ToArray()));
 

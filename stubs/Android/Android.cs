@@ -68,6 +68,11 @@ namespace Android.OS
                 Map[pair.Key] = pair.Value;
         }
 
+        public void PutInt(string key, int value) => Map[key] = value;
+
+        /// <summary>As Android: 0 when the key is missing or holds another type.</summary>
+        public int GetInt(string key) => Map.TryGetValue(key, out var value) && value is int i ? i : 0;
+
         /// <summary>The value as a Java object: a bool comes back as Java.Lang.Boolean.</summary>
         public Java.Lang.Object Get(string key) => Map.TryGetValue(key, out var value) ? Java.Lang.Object.Wrap(value) : null;
     }
@@ -100,7 +105,7 @@ namespace Android.Graphics
     {
         internal readonly bool Bold;
         private Typeface(bool bold) => Bold = bold;
-        internal static Typeface Default { get; } = new Typeface(false);
+        public static Typeface Default { get; } = new Typeface(false);
         public static Typeface DefaultBold { get; } = new Typeface(true);
     }
 }

@@ -37,6 +37,10 @@ namespace Android.Support.V4.App
         {
         }
 
+        public virtual void OnPause()
+        {
+        }
+
         public virtual void OnDetach()
         {
         }
@@ -180,7 +184,7 @@ namespace Android.Support.V4.App
 
         private static void DestroyView(Fragment fragment)
         {
-            fragment.Resumed = false;
+            Pause(fragment);
             if (fragment.RootView?.ParentView is ViewGroup parent)
                 parent.RemoveView(fragment.RootView);
             fragment.RootView = null;
@@ -192,6 +196,14 @@ namespace Android.Support.V4.App
                 return;
             fragment.Resumed = true;
             fragment.OnResume();
+        }
+
+        private static void Pause(Fragment fragment)
+        {
+            if (!fragment.Resumed)
+                return;
+            fragment.Resumed = false;
+            fragment.OnPause();
         }
 
         /// <summary>A &lt;fragment class=...&gt; element of a layout: made, attached and its view made at once.</summary>
@@ -219,8 +231,8 @@ namespace Android.Support.V4.App
 
         internal void DispatchPause()
         {
-            foreach (var fragment in Added)
-                fragment.Resumed = false;
+            foreach (var fragment in Added.ToList())
+                Pause(fragment);
         }
 
         internal void DispatchDestroy()

@@ -13,6 +13,10 @@ namespace Schedules.Tests
     [Collection("server")]
     public class DisruptionTests
     {
+        readonly ServerFixture server;
+
+        public DisruptionTests(ServerFixture server) => this.server = server;
+
         static string Unique(string what) => what + " " + Guid.NewGuid().ToString("N").Substring(0, 8);
 
         /// <summary>The number of the first row of the list that contains the text.</summary>
@@ -64,6 +68,18 @@ namespace Schedules.Tests
             app.WaitFor("1. Accident | +2 | Place: Praha-Zbraslav | Průjezd směr Praha uzavřen, kolona 2 km.");
             // Not one's own: a long press offers nothing.
             Assert.DoesNotContain("popup:", app.Run("longrow disruptions 1"));
+
+            // With the server down a refresh ends its spinners and says so.
+            Environment.SetEnvironmentVariable("SCHEDULES_API_URL", "http://127.0.0.1:9/api/");
+            try
+            {
+                app.Run("refresh refresh");
+                Assert.DoesNotContain(app.WaitFor("toast: The timetable server cannot be reached").Split('\n'), l => l.StartsWith("progress"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SCHEDULES_API_URL", server.ApiUrl);
+            }
         }
 
         [Fact]

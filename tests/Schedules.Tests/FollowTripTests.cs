@@ -1,5 +1,9 @@
+using Android.Content;
+using Android.Graphics;
 using Android.Support.V7.Widget;
+using Schedules.Activities;
 using Schedules.Adapters;
+using Schedules.Helpers;
 using Schedules.Models;
 using Schedules.Models.Responses;
 using System;
@@ -74,6 +78,16 @@ namespace Schedules.Tests
             using var app = new AppSession();
             Assert.DoesNotContain("line:", app.WaitFor("refresh_layout"));
             Assert.Contains("toast: Simulation mode is on", app.Run("longtap refresh_layout"));
+
+            // A trip not going now, handed on with a change of exit or with an exit: refused, no crash.
+            var yesterday = (await DownloadTripAsync("L317_21_0")).ToDateTrip(DateTime.Today.AddDays(-1));
+            foreach (var extra in new Func<Intent, Intent>[] { i => i.PutExtra("changeexit", true), i => i.PutExtra("exit", 3) })
+            {
+                app.Run("nav it_departures");
+                app.Phone.Invoke(() => app.Phone.TopActivity.StartActivity(extra(new Intent(app.Phone.TopActivity, typeof(MainActivity))
+                    .PutExtra("fragment", Resource.Id.it_departures).PutExtra("trip", yesterday))));
+                Assert.DoesNotContain("crash:", app.WaitFor("toast: No trip going now was found."));
+            }
 
             // A trip that leaves in three hours is not going now.
             var later = DateTime.Today.AddHours(DateTime.Now.Hour + 3);
@@ -250,6 +264,15 @@ namespace Schedules.Tests
                 .Concat(trip.StopTimes.Skip(3).Select(st => Row(st))), Bound(app, full));
             Assert.Equal(new[] { 1, 2, 3, 3, 4, 5, 6 }, Enumerable.Range(0, full.ItemCount).Select(p => full[p].StopSequence));
             Assert.Equal(trip.StopTimes.Count, new TripScheduleAdapter(trip, 5, At(3, 3)).ItemCount);
+
+            // A holder recycled from the bold vehicle row to a plain stop is plain again.
+            Assert.Same(Typeface.Default, app.Phone.Invoke(() =>
+            {
+                var holder = (TripScheduleAdapter.ViewHolder)full.OnCreateViewHolder(new RecyclerView(app.Phone.TopActivity), 0);
+                full.OnBindViewHolder(holder, 3);
+                full.OnBindViewHolder(holder, 1);
+                return holder.stop.Typeface;
+            }));
         }
     }
 }

@@ -207,6 +207,8 @@ namespace Schedules.Tests
         {
             using var app = new AppSession();
             app.Run("nav it_nearest");
+            // A pull before any fix has no place to look from; the next fix still lists.
+            app.Run("refresh refresh");
             app.Run("gps 49.9745 14.3930");
             var nearest = app.WaitFor("list recyclerView2:\n  1.");
             Assert.Contains("  1. Praha,Zbraslavské náměstí | Direction Mníšek p.Brdy,nám., Jíloviště | 57 m", nearest);
