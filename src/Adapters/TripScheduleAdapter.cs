@@ -121,11 +121,6 @@ namespace Schedules.Adapters
                 }
                 vh.pushpin.Visibility = ViewStates.Visible;
             }
-
-            if (isFirstOrLast)
-            {
-                vh.ItemView.SetPadding(0, 0, 0, 0);
-            }
         }
 
         private int GetIndexForAdapterPosition(int position)

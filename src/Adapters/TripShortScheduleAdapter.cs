@@ -229,9 +229,6 @@ namespace Schedules.Adapters
                 if (!isTop) h.ItemView.SetPadding(0, 0, 15f.DpToPx(), 0);
                 h.pushpin.Visibility = ViewStates.Visible;
             }
-
-            if (isTop)
-                h.ItemView.SetPadding(0, 0, 0, 0);
         }
 
         /// <summary>Metoda určující hodnotu konkrétní položky v závislosti na pozici.</summary>
