@@ -49,7 +49,7 @@ namespace Schedules.DataServices
                 var client = new HttpClient
                 {
                     BaseAddress = new Uri(Settings.RestApiUrl),
-                    Timeout = TimeSpan.FromSeconds(30)
+                    Timeout = TimeSpan.FromSeconds(Settings.CommunicationTimeout)
                 };
 
                 HttpResponseMessage response = await client.GetAsync(url);
@@ -319,7 +319,7 @@ namespace Schedules.DataServices
                 var client = new HttpClient
                 {
                     BaseAddress = new Uri(Settings.RestApiUrl),
-                    Timeout = TimeSpan.FromSeconds(30)
+                    Timeout = TimeSpan.FromSeconds(Settings.CommunicationTimeout)
                 };
 
                 HttpResponseMessage response = await client.PostAsync(url,
@@ -373,7 +373,7 @@ namespace Schedules.DataServices
                 var client = new HttpClient
                 {
                     BaseAddress = new Uri(Settings.RestApiUrl),
-                    Timeout = TimeSpan.FromSeconds(30)
+                    Timeout = TimeSpan.FromSeconds(Settings.CommunicationTimeout)
                 };
 
                 HttpResponseMessage response = await client.DeleteAsync(url);

@@ -60,7 +60,7 @@ namespace Schedules.Models
 
                     // A record close to the stop is taken as a direct reading. The limit is 0.1,
                     // or 0.15 for trips outside city transport.
-                    if (closestDist < 0.1 || (!Trip.IsCityTransport && closestDist < 0.15))
+                    if (closestDist < Settings.CityStopTolerance || (!Trip.IsCityTransport && closestDist < Settings.OtherStopTolerance))
                     {
                         double distToNext = double.MaxValue;
                         double distToPrev = double.MaxValue;

@@ -44,7 +44,7 @@ namespace Schedules.Models.Responses
             double nextStopDistance = LastStop == holder.Trip.Terminus.StopSequence ? double.MaxValue : Math.Abs(holder.Trip.GetStopTimeBySequence(LastStop+1).ShapeDistanceTraveled - DistanceTraveled);
             // A stop counts as current within 0.1 distance units, or 0.15 for trips leaving one
             // municipality.
-            if (lastStopDistance < 0.1 || (!holder.Trip.IsCityTransport && lastStopDistance < 0.15))
+            if (lastStopDistance < Settings.CityStopTolerance || (!holder.Trip.IsCityTransport && lastStopDistance < Settings.OtherStopTolerance))
             {
                 // When both stops are in range, the nearer one is taken.
                 if (nextStopDistance < lastStopDistance)
@@ -55,7 +55,7 @@ namespace Schedules.Models.Responses
                     CurrentStop = LastStop;
                 }
             }
-            else if (nextStopDistance < 0.1 || (!holder.Trip.IsCityTransport && nextStopDistance < 0.15))
+            else if (nextStopDistance < Settings.CityStopTolerance || (!holder.Trip.IsCityTransport && nextStopDistance < Settings.OtherStopTolerance))
             {
                 CurrentStop = LastStop + 1;
             }
@@ -80,7 +80,7 @@ namespace Schedules.Models.Responses
             LastStop = trip.StopTimes.Last(sdt => sdt.ShapeDistanceTraveled <= DistanceTraveled).StopSequence;
             double lastStopDistance = Math.Abs(trip.GetStopTimeBySequence(LastStop).ShapeDistanceTraveled - DistanceTraveled);
             double nextStopDistance = LastStop == trip.Terminus.StopSequence ? double.MaxValue : Math.Abs(trip.GetStopTimeBySequence(LastStop + 1).ShapeDistanceTraveled - DistanceTraveled);
-            if (lastStopDistance < 0.1 || (!trip.IsCityTransport && lastStopDistance < 0.15))
+            if (lastStopDistance < Settings.CityStopTolerance || (!trip.IsCityTransport && lastStopDistance < Settings.OtherStopTolerance))
             {
                 if (nextStopDistance < lastStopDistance)
                 {
@@ -91,7 +91,7 @@ namespace Schedules.Models.Responses
                     CurrentStop = LastStop;
                 }
             }
-            else if (nextStopDistance < 0.1 || (!trip.IsCityTransport && nextStopDistance < 0.15))
+            else if (nextStopDistance < Settings.CityStopTolerance || (!trip.IsCityTransport && nextStopDistance < Settings.OtherStopTolerance))
             {
                 CurrentStop = LastStop + 1;
             }
