@@ -184,7 +184,7 @@ namespace Schedules.Adapters
             if (GetItemViewType(position) == 1) return;
 
             // The estimated-location row only exists when real delay data was supplied.
-            var i = hasDelayInfo && position == delayInfoPosition;
+            var isDelayInfo = hasDelayInfo && position == delayInfoPosition;
             var isCurrent = position == currentStopPosition;
             var item = GetItem(position);
 
@@ -197,7 +197,7 @@ namespace Schedules.Adapters
             h.timeR.Gravity = GravityFlags.Start;
             h.timeR.SetWidth(25f.DpToPx());
             h.ItemView.Background = null;
-            if (i)
+            if (isDelayInfo)
             {
                 h.stop.Text = !string.IsNullOrWhiteSpace(delay.CurrentLocation) ? delay.CurrentLocation
                     : h.ItemView.Context.GetString(Resource.String.unknown);
@@ -218,13 +218,13 @@ namespace Schedules.Adapters
             }
 
             // Důraz na aktuální nebo cílovou zastávku
-            if (i || isCurrent || item.StopSequence == exit)
+            if (isDelayInfo || isCurrent || item.StopSequence == exit)
                 h.stop.Typeface = h.time.Typeface = h.timeR.Typeface = Typeface.DefaultBold;
 
             // Položky na konci se nepaddingují
             var isTop = position == 0 || position == terminusPosition;
 
-            if (i || (isCurrent && hasDelayInfo))
+            if (isDelayInfo || (isCurrent && hasDelayInfo))
             {
                 if (!isTop) h.ItemView.SetPadding(0, 0, 15f.DpToPx(), 0);
                 h.pushpin.Visibility = ViewStates.Visible;

@@ -115,8 +115,8 @@ namespace Schedules.Fragments
 		{
 			base.OnAttach(context);
 
-			var permissionCoarseLocation = ContextCompat.CheckSelfPermission(Activity, Manifest.Permission.AccessFineLocation);
-			if (permissionCoarseLocation == Permission.Granted)
+			var permissionFineLocation = ContextCompat.CheckSelfPermission(Activity, Manifest.Permission.AccessFineLocation);
+			if (permissionFineLocation == Permission.Granted)
 			{
 				// Asks for updates at most every 3000 ms and only after at least 50 m of movement.
 				locationManager?.RequestLocationUpdates(3000, 50, new Criteria { HorizontalAccuracy = Accuracy.High }, this, null);

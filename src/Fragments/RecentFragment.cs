@@ -112,8 +112,8 @@ namespace Schedules.Fragments
 					{
 						// Location updates go straight to the stops adapter, and only when there
 						// are recent stops to update.
-						var permissionCoarseLocation = ContextCompat.CheckSelfPermission(Activity, Android.Manifest.Permission.AccessFineLocation);
-						if (permissionCoarseLocation == Permission.Granted)
+						var permissionFineLocation = ContextCompat.CheckSelfPermission(Activity, Android.Manifest.Permission.AccessFineLocation);
+						if (permissionFineLocation == Permission.Granted)
 						{
 							// Updates at most every 5000 ms and after at least 10 m of movement.
 							locationManager?.RequestLocationUpdates(5000, 10, new Criteria { HorizontalAccuracy = Accuracy.High }, stopsAdapter, null);

@@ -278,7 +278,7 @@ namespace Schedules.Fragments
             {
                 var results = await OnlineDataService.DownloadStopSearchResultsAsync(s.Text);
 
-                var b = new ArrayAdapter<string>(Activity, Resource.Layout.item_autocomplete, results.Select(sg => sg.Name).ToArray());
+                var adapter = new ArrayAdapter<string>(Activity, Resource.Layout.item_autocomplete, results.Select(sg => sg.Name).ToArray());
 
                 Activity?.RunOnUiThread(() =>
                 {
@@ -287,7 +287,7 @@ namespace Schedules.Fragments
                     if (ts.IsCancellationRequested)
                         return;
 
-                    s.Adapter = b;
+                    s.Adapter = adapter;
                     // Set together with the adapter so ItemClick positions match the names shown.
                     suggestedStops = results;
 
@@ -324,14 +324,14 @@ namespace Schedules.Fragments
 
                 // Each entry reads as short name, a space, then long name, in the same order as
                 // suggestedLines.
-                var b = new ArrayAdapter<string>(Activity, Resource.Layout.item_autocomplete, results.Select(r => r.ShortName + " " + r.LongName).ToArray());
+                var adapter = new ArrayAdapter<string>(Activity, Resource.Layout.item_autocomplete, results.Select(r => r.ShortName + " " + r.LongName).ToArray());
 
                 Activity?.RunOnUiThread(() =>
                 {
                     if (ts.IsCancellationRequested)
                         return;
 
-                    s.Adapter = b;
+                    s.Adapter = adapter;
                     suggestedLines = results;
 
                     OpenPopup(s);

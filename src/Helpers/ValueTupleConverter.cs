@@ -45,12 +45,12 @@ namespace Schedules.Helpers
                 throw new ArgumentException("ValueTuple seems not to contain two elements or any element contains commas.");
             }
 
-            string number1 = stringValue.Substring(0, firstCommaIndex);
-            string number2 = stringValue.Substring(firstCommaIndex + 1);
+            string item1 = stringValue.Substring(0, firstCommaIndex);
+            string item2 = stringValue.Substring(firstCommaIndex + 1);
 
             // Each half is parsed as JSON, so a string half must keep its quotes. For example,
             // "3,7" gives (3, 7) for int items.
-            return new ValueTuple<T, U>(JsonConvert.DeserializeObject<T>(number1), JsonConvert.DeserializeObject<U>(number2));
+            return new ValueTuple<T, U>(JsonConvert.DeserializeObject<T>(item1), JsonConvert.DeserializeObject<U>(item2));
         }
     }
 }

@@ -75,10 +75,10 @@ namespace Schedules.Models
         /// <summary>
         /// Sequence is 1-based; values outside 1 to Count return null instead of throwing.
         /// </summary>
-        public StopDateTime GetStopTimeBySequence(int stopSeqeunce)
+        public StopDateTime GetStopTimeBySequence(int stopSequence)
         {
-            if (stopSeqeunce <= StopTimes.Count && stopSeqeunce >= 1)
-                return StopTimes[stopSeqeunce - 1];
+            if (stopSequence <= StopTimes.Count && stopSequence >= 1)
+                return StopTimes[stopSequence - 1];
             else
                 return null;
         }

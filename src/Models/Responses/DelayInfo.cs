@@ -30,12 +30,12 @@ namespace Schedules.Models.Responses
             TripId = holder.Trip.Id;
             StopDelays = holder.EstimateStopDelays();
             LastUpdated = holder.LastUpdated;
-            CurrentExpectedTransit = holder.Trip.EstimateScheduledTransit(Math.Min(holder.DelayRecords.Last().Key.Item1, holder.Trip.Terminus.ShapeDistanceTraveled));
+            CurrentExpectedTransit = holder.Trip.EstimateScheduledTransit(Math.Min(holder.DelayRecords.Last().Key.Distance, holder.Trip.Terminus.ShapeDistanceTraveled));
             CurrentDelay = holder.DelayRecords.Last().Value - CurrentExpectedTransit;
             CurrentLocation = holder.LastLocation;
             CurrentLatitude = holder.LastLatitude;
             CurrentLongitude = holder.LastLongitude;
-            DistanceTraveled = holder.DelayRecords.Last().Key.Item1;
+            DistanceTraveled = holder.DelayRecords.Last().Key.Distance;
             // LastStop is the last stop whose shape distance is not past the vehicle; throws if
             // the vehicle is before the first stop.
             LastStop = holder.Trip.StopTimes.Last(sdt => sdt.ShapeDistanceTraveled <= DistanceTraveled).StopSequence;
