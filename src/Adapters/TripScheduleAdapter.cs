@@ -64,8 +64,7 @@ namespace Schedules.Adapters
             View itemView = LayoutInflater.From(parent.Context).
                         Inflate(Resource.Layout.row_trip_schedule, parent, false);
 
-            var vh = new ViewHolder(itemView, OnClick);
-            return vh;
+            return new ViewHolder(itemView, OnClick);
         }
 
         public override void OnBindViewHolder(RecyclerView.ViewHolder viewHolder, int position)

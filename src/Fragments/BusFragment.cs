@@ -55,8 +55,7 @@ namespace Schedules.Fragments
                     return _currentTrip;
                 }
 
-                DateTrip trip = OfflineDataService.GetCurrentTrip(Activity);
-                return _currentTrip = trip;
+                return _currentTrip = OfflineDataService.GetCurrentTrip(Activity);
             }
             private set
             {
@@ -481,10 +480,9 @@ namespace Schedules.Fragments
                             ReloadDelay();
                         });
                     }
-                    catch (Exception ex)
+                    catch
                     {
                         // Any exception is swallowed so that polling continues.
-                        ex.ToString();
                     }
                 }
             });

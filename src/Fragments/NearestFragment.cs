@@ -210,7 +210,7 @@ namespace Schedules.Fragments
 				}
 				catch (OperationCanceledException) { return; }
 				// A failed pass (no location yet, a failed download) lets the next location start one.
-				catch (Exception e) { downloading = false; e.ToString(); }
+				catch { downloading = false; }
 			}
 			while (updateRequested);
 		}

@@ -211,10 +211,7 @@ namespace Schedules.Fragments
                         StartActivity(new Intent(Activity, typeof(BusActivity)).PutExtra("trip", json));
                     }
                 }
-                catch (Exception e)
-                {
-                    e.ToString();
-                }
+                catch { }
                 finally
                 {
                     progress.Visibility = ViewStates.Gone;

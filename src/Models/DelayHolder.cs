@@ -55,7 +55,7 @@ namespace Schedules.Models
                     // A default tuple, with zero distance and default time, marks a missing
                     // neighbour; if either side is missing the other side is used, otherwise the
                     // nearer of the two.
-                    var closest = (before.Distance == 0 && before.Time == default) || (after.Distance == 0 && after.Time == default) ? (before.Distance != 0 || before.Time != default ? before : after) : Extensions.Min(before, after, r => (IComparable)Math.Abs(r.Distance - stop.ShapeDistanceTraveled));
+                    var closest = (before.Distance == 0 && before.Time == default) || (after.Distance == 0 && after.Time == default) ? (before.Distance != 0 || before.Time != default ? before : after) : Extensions.Min(before, after, r => Math.Abs(r.Distance - stop.ShapeDistanceTraveled));
                     double closestDist = Math.Abs(closest.Distance - stop.ShapeDistanceTraveled);
 
                     // A record close to the stop is taken as a direct reading. The limit is 0.1,
