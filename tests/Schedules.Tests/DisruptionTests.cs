@@ -9,7 +9,7 @@ using static Schedules.DataServices.OnlineDataService;
 
 namespace Schedules.Tests
 {
-    /// <summary>Disruptions on the phone (jobs 12, 13, 14): the list, the detail, adding one.</summary>
+    /// <summary>Disruptions on the phone: the list, the detail, adding one.</summary>
     [Collection("server")]
     public class DisruptionTests
     {

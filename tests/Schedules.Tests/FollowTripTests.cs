@@ -15,7 +15,7 @@ using static Schedules.DataServices.OnlineDataService;
 namespace Schedules.Tests
 {
     /// <summary>
-    /// Following a trip (jobs 9, 10, 11) on the stand-in phone: the departures tab, the delay
+    /// Following a trip on the stand-in phone: the departures tab, the delay
     /// service with its notifications and GPS fixes, the trip's map; and the schedule rows they show.
     /// Line 317 leaves Smíchovské nádraží at h:10 (6 stops), 321 at h:25 (5 stops); connection 2h+1.
     /// Only 317 gets GPS reports here, so 321 keeps the simulated delay.

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Schedules.Tests
 {
-    /// <summary>The library rules that the server stand-in and the app rest on (job 17), without a server.</summary>
+    /// <summary>The library rules that the server stand-in and the app rest on, without a server.</summary>
     public class ModelTests
     {
         // A weekday trip of line 317 that leaves at 24:50 (00:50 the next morning): stops A, B, C

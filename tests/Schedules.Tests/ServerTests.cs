@@ -17,7 +17,7 @@ using static Schedules.Models.TransportDistruption;
 
 namespace Schedules.Tests
 {
-    /// <summary>Each OnlineDataService call against the server stand-in and its feed (job 17).</summary>
+    /// <summary>Each OnlineDataService call against the server stand-in and its feed.</summary>
     [Collection("server")]
     public class ServerTests
     {

@@ -9,9 +9,9 @@ using Xunit;
 namespace Schedules.Tests
 {
     /// <summary>
-    /// Jobs 1-8, 15 and 16 on the stand-in phone, from MainActivity as the device starts it,
-    /// against the server stand-in and its feed (lines leave Smíchovské nádraží at :00 (129),
-    /// :10 (317) and :25 (321) every hour).
+    /// Start, onboarding, navigation, search, stops, nearest and recent on the stand-in phone, from
+    /// MainActivity as the device starts it, against the server stand-in and its feed (lines leave
+    /// Smíchovské nádraží at :00 (129), :10 (317) and :25 (321) every hour).
     /// </summary>
     [Collection("server")]
     public class StartAndSearchTests
